@@ -67,7 +67,7 @@ namespace 文書追跡管理ＲＣＭ
             Assembly myAssembly = Assembly.GetExecutingAssembly();
             AssemblyName assemName = myAssembly.GetName();
             version = assemName.Version.ToString();
-            log("{0}電子文書追跡管理サービス リモートコマンドマネージャ(ＲＣＭ) version {0} {1}", version, DateTime.Now);
+            log("電子文書追跡管理サービス リモートコマンドマネージャ(ＲＣＭ) version {0} {1}", version, DateTime.Now);
             log("port number {0} Using. target server is {1}.", 受信ポート, 送信先サーバ);
             // コンソールスレッド初期起動
             consolethread = new Thread(new ThreadStart(consoleProcess));
@@ -138,12 +138,12 @@ namespace 文書追跡管理ＲＣＭ
             while (true)
             {
                 // コンソールからの入力を取得
-                string keybuff = Console.ReadLine();
+                string keybuff = Console.ReadLine() ?? "exit";// 入力の終わりは exit と同じ
                 // An empty line gives an empty command, which reaches the default branch. Only the
                 // first word is the command, and only that word is written to the log.
                 string[] keyarry = keybuff.Split(' ');
                 string ccc = keyarry[0];
-                w.WriteLine(ccc);
+                lock (this) w.WriteLine(ccc);
                 // 入力を処理
                 コマンド処理(ccc, keybuff);
                 if (終わる == true)
@@ -220,7 +220,7 @@ namespace 文書追跡管理ＲＣＭ
                     case "flush":
                         // The local log is flushed before the flush command is sent to the
                         // service.
-                        w.Flush();
+                        lock (this) w.Flush();
                         udpsend(送信先, System.DateTime.Now.ToString("MM/dd HH:mm:ss") + "|" + pcname + "|COMND|" + version + "|flush");
                         break;
                     case "version":
@@ -289,8 +289,10 @@ namespace 文書追跡管理ＲＣＭ
 
         /// <summary>
         /// Each line goes to the console and to the log file of the current month; the file name is
-        /// checked on every call.
+        /// checked on every call. The receive, console and main threads all log, so one call at a
+        /// time holds the writer (lock (this) guards the other writes to it).
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void log(string editstring, params object[] editvalue)
         {
             System.Console.WriteLine(editstring, editvalue);
