@@ -141,11 +141,10 @@ namespace 文書追跡管理ＲＣＭ
                 string keybuff = Console.ReadLine() ?? "exit";// 入力の終わりは exit と同じ
                 // An empty line gives an empty command, which reaches the default branch. Only the
                 // first word is the command, and only that word is written to the log.
-                string[] keyarry = keybuff.Split(' ');
-                string ccc = keyarry[0];
-                lock (this) w.WriteLine(ccc);
+                string command = keybuff.Split(' ')[0];
+                lock (this) w.WriteLine(command);
                 // 入力を処理
-                コマンド処理(ccc, keybuff);
+                コマンド処理(command, keybuff);
                 if (終わる == true)
                 {
                     done = true;
@@ -167,11 +166,11 @@ namespace 文書追跡管理ＲＣＭ
         /// While offline, only help, exit and connect are accepted. Exit sends disconnect in both
         /// states, then sets 終わる, which ends the console loop.
         /// </summary>
-        private void コマンド処理(string ccc, string card)
+        private void コマンド処理(string command, string line)
         {
             if (command_on)
             {
-                switch (ccc)
+                switch (command)
                 {
                     
                     case "terminate":
@@ -203,7 +202,7 @@ namespace 文書追跡管理ＲＣＭ
                     case "deldocumentinfo":
                         // Everything after the first space is sent as the argument. With no space,
                         // IndexOf gives -1, so the whole line is sent, including the command word.
-                        udpsend(送信先, System.DateTime.Now.ToString("MM/dd HH:mm:ss") + "|" + pcname + "|COMND|" + version + "|deldocumentinfo|" + card.Substring(card.IndexOf(' ') + 1));
+                        udpsend(送信先, System.DateTime.Now.ToString("MM/dd HH:mm:ss") + "|" + pcname + "|COMND|" + version + "|deldocumentinfo|" + line.Substring(line.IndexOf(' ') + 1));
                         break;
                     case "count":
                         udpsend(送信先, System.DateTime.Now.ToString("MM/dd HH:mm:ss") + "|" + pcname + "|COMND|" + version + "|count");
@@ -257,7 +256,7 @@ namespace 文書追跡管理ＲＣＭ
             }
             else
             {
-                switch (ccc) 
+                switch (command) 
                 {
                     case "help":
                         log("offline now. only 'connect', 'exit', 'help' are allowed");
