@@ -116,12 +116,11 @@ namespace 文書追跡管理ＲＣＭ
                 }
                 catch (SocketException socketEx)
                 {
-                    // Code 10054 is a connection reset, which an ICMP port-unreachable reply to an
-                    // earlier send can raise on a UDP socket; the loop keeps receiving. Code 10004
-                    // is the interrupted call raised when udp.Close in the console thread ends
-                    // this thread.
-                    if (socketEx.ErrorCode == 10054) continue;
-                    else if (socketEx.ErrorCode == 10004) break;
+                    // A connection reset is what an ICMP port-unreachable reply to an earlier send
+                    // can raise on a UDP socket; the loop keeps receiving. The interrupted call is
+                    // raised when udp.Close in the console thread ends this thread.
+                    if (socketEx.SocketErrorCode == SocketError.ConnectionReset) continue;
+                    else if (socketEx.SocketErrorCode == SocketError.Interrupted) break;
                     log(socketEx.Message);
                     break;
                 }
