@@ -276,13 +276,13 @@ namespace 文書追跡管理ＲＣＭ
             }     
         }
 
-        private void udpsend(string IPaddressAndPort, params string[] text)
+        private void udpsend(string hostAndPort, params string[] text)
         {          
              // Every message is a "|"-joined UTF-8 string: time, PC name, COMND, version, command,
              // then an optional argument.
              Byte[] sendBytes = Encoding.UTF8.GetBytes(String.Join("|", text));
              // int.Parse throws if the part after "+" is not a number.
-             udp.Send(sendBytes, sendBytes.Length, IPaddressAndPort.Split('+')[0], int.Parse(IPaddressAndPort.Split('+')[1]));
+             udp.Send(sendBytes, sendBytes.Length, hostAndPort.Split('+')[0], int.Parse(hostAndPort.Split('+')[1]));
         }
 
         /// <summary>
